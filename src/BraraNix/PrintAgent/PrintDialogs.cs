@@ -24,7 +24,7 @@ public static class PrintDialogs
         try
         {
             _ = lector.Value;
-            // Lines typed while no question was open answer nothing.
+            // Lines read while no question was open answer nothing.
             while (lineas.Reader.TryRead(out _)) { }
             await Console.Out.WriteLineAsync($"El servidor {host} envió un lote de {cantidad} trabajos de impresión. ¿Imprimirlo? (s/n)");
             var respuesta = await lineas.Reader.ReadAsync(ventanaCancelada);
