@@ -22,7 +22,9 @@ var hub = app.Services.GetRequiredService<IHubContext<Avisos>>();
 
 Task Avisar(Guid terminal)
 {
-    lock (cola) return hub.Clients.Group(terminal.ToString()).SendAsync("trabajosDisponibles", cola.Count(t => t.Terminal == terminal));
+    int disponibles;
+    lock (cola) disponibles = cola.Count(t => t.Terminal == terminal);
+    return hub.Clients.Group(terminal.ToString()).SendAsync("trabajosDisponibles", disponibles);
 }
 Guid Terminal(HttpContext c) => Guid.Parse(c.Request.Headers["X-Print-Terminal"]!);
 

@@ -21,8 +21,10 @@ public sealed class TcpPrintProvider : IPrintProvider
         {
             tiempo.CancelAfter(Limite);
             await cliente.ConnectAsync(printer.Direccion, printer.Puerto, tiempo.Token);
+            // The lease check is the server's time, not the printer's: the timer stops for it and
+            // the printer gets its own 10 s after it.
+            tiempo.CancelAfter(Timeout.InfiniteTimeSpan);
             if (authorizeSending is not null) await authorizeSending();
-            // The lease check may take a while; the printer gets its own 10 s from here on.
             tiempo.CancelAfter(Limite);
             var flujo = cliente.GetStream();
             await flujo.WriteAsync(data, tiempo.Token);
@@ -32,7 +34,7 @@ public sealed class TcpPrintProvider : IPrintProvider
             var respuesta = await lector.ReadToEndAsync(tiempo.Token);
             return respuesta.Length > 0 ? respuesta : null;
         }
-        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        catch (OperationCanceledException) when (tiempo.IsCancellationRequested && !ct.IsCancellationRequested)
         {
             throw new IOException("La impresora no respondió a tiempo.");
         }
