@@ -98,7 +98,7 @@ public static class AgentRunner
         IReadOnlyList<string>? impresorasWindows = null;
         var proximaLecturaImpresoras = DateTimeOffset.MinValue;
         var catalogoPendiente = false;
-        Task<IReadOnlyList<string>?>? lecturaImpresoras = null;
+        Task<IReadOnlyList<string>>? lecturaImpresoras = null;
         var sesionAgente = Guid.NewGuid();
         var ultimaConexion = DateTimeOffset.UtcNow;
         Task? consultaLote = null;
