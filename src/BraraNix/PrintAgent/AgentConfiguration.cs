@@ -173,7 +173,7 @@ public static class AgentRunner
         // Jobs still running are awaited before the client is disposed.
         await Task.WhenAll(envios);
 
-        void PendientesEn2Minutos()
+        void AvisarPendientes()
         {
             lock (avisoLock)
             {
@@ -218,11 +218,11 @@ public static class AgentRunner
                 using var response = await client.PostAsJsonAsync($"/print-agent/{trabajo.Id}/resultado",
                     new { Concesion = trabajo.Concesion, Exito = exito, Error = error, ConfirmacionFiscal = confirmacion }, ct);
                 response.EnsureSuccessStatusCode();
-                if (!exito) PendientesEn2Minutos();
+                if (!exito) AvisarPendientes();
                 await Console.Out.WriteLineAsync($"{DateTimeOffset.Now:HH:mm:ss} Trabajo {trabajo.Id}: {(exito ? "entregado al transporte" : "ver cola")} · envío/confirmación {watch.Elapsed.TotalSeconds:F1} s");
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
-            catch (Exception) { await Console.Error.WriteLineAsync("No se pudo completar la comunicación. Se conserva el estado en la cola."); PendientesEn2Minutos(); }
+            catch (Exception) { await Console.Error.WriteLineAsync("No se pudo completar la comunicación. Se conserva el estado en la cola."); AvisarPendientes(); }
             finally { notifications.Wake(); }
         }
     }
