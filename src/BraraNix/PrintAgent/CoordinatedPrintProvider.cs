@@ -3,8 +3,8 @@ using System.Net;
 
 namespace BraraNix.PrintAgent;
 
-// Las salidas ESC/POS no admiten respuestas solapadas; este adaptador es la única en-
-// trada a ellas y toma el turno antes de conectar el socket.
+// Las salidas ESC/POS no admiten respuestas solapadas; este adaptador es la única
+// entrada a ellas y toma el turno antes de conectar el socket.
 public sealed class CoordinatedPrintProvider(IPrintProvider[] providers) : IPrintProvider, IDisposable
 {
     private readonly ConcurrentDictionary<string, SemaphoreSlim> turnos = new(StringComparer.OrdinalIgnoreCase);
